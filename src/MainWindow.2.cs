@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Threading;
+
+namespace TelephonyVoiceStudio;
+
+public partial class MainWindow
+{
+    private sealed partial record OutputAudioProfile;
+
+    private sealed record ProsodySegment(
+        string Text,
+        IReadOnlyList<EndingToneMarker> EndingToneMarkers,
+        int PauseAfterMs);
+
+    private sealed record EndingToneMarker(
+        int TextOffset,
+        string Mode);
+
+    /// <summary>
+    /// Stores an announcement's text together with the voice settings it was made with, so
+    /// reopening the file restores both.
+    /// </summary>
+    private sealed record AnnouncementFileContent(
+        string Text,
+        VoiceEngineSettings Settings);
+
+    /// <summary>
+    /// When System.Text.Json reads a settings file, any member the file lacks keeps its initializer
+    /// value here, so older or partial files still load with complete settings.
+    /// </summary>
+    private sealed record VoiceEngineSettings
+    {
+        /// <summary>
+        /// Settings files that omit this field are read as version 1.
+        /// </summary>
+        public int Version { get; init; } = 1;
+        public string Provider { get; init; } = "voicevox";
+        public string Endpoint { get; init; } = DefaultVoiceVoxBaseUrl;
+        public string Speaker { get; init; } = DefaultVoiceVoxSpeaker;
+        public string Engine { get; init; } = DefaultVoiceVoxEngine;
+        public string Emotion { get; init; } = DefaultVoiceVoxEmotion;
+        public int EmotionLevel { get; init; } = 2;
+        public double Pitch { get; init; } = DefaultPitch;
+        public double Speed { get; init; } = DefaultSpeed;
+        public double Volume { get; init; } = DefaultVolume;
+        public double Intonation { get; init; } = 115;
+        public string EndingTone { get; init; } = "natural";
+        public double SentencePause { get; init; } = 115;
+        public double LineBreakPause { get; init; } = DefaultLineBreakPause;
+        public string Dialect { get; init; } = "standard";
+        public string AnnouncementVoicePreset { get; init; } = "custom";
+        public int CustomPause { get; init; } = 500;
+        public string OutputProfile { get; init; } = DefaultOutputProfile;
+    }
+}
