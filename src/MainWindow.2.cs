@@ -13,7 +13,37 @@ namespace TelephonyVoiceStudio;
 
 public partial class MainWindow
 {
-    private sealed partial record OutputAudioProfile;
+    private sealed partial record OutputAudioProfile(
+        string Value,
+        string Label,
+        string Description,
+        string TechnicalFormat,
+        string FormatSummary,
+        string DefaultExtension,
+        string DialogFilter,
+        string SaveButtonText,
+        string[] Badges,
+        int? MaxFileSizeBytes = null,
+        int? MaxDurationSeconds = null);
+
+    private sealed record SelectItem(string Value, string Label);
+
+    private sealed record AnnouncementVoicePreset(
+        string Value,
+        string Label,
+        VoiceEngineSettings? Settings);
+
+    /// <summary>
+    /// One element of the VOICEVOX-compatible /speakers reply, which is read with case-sensitive
+    /// default options.
+    /// </summary>
+    private sealed record SpeakerInfo(
+        [property: JsonPropertyName("name")] string Name,
+        [property: JsonPropertyName("styles")] List<SpeakerStyleInfo>? Styles);
+
+    private sealed record SpeakerStyleInfo(
+        [property: JsonPropertyName("name")] string Name,
+        [property: JsonPropertyName("id")] int Id);
 
     private sealed record ProsodySegment(
         string Text,

@@ -271,11 +271,11 @@ public partial class MainWindow : Window
     {
         // The byte limit is checked before the duration limit, so an oversized file reports size
         // rather than length.
-        if (outputProfile.MaxOutputBytes is not null &&
-            convertedAudio.Length > outputProfile.MaxOutputBytes.Value)
+        if (outputProfile.MaxFileSizeBytes is not null &&
+            convertedAudio.Length > outputProfile.MaxFileSizeBytes.Value)
         {
             throw new InvalidOperationException(
-                $"{outputProfile.Label} に登録できるファイルサイズは {FormatBytes(outputProfile.MaxOutputBytes.Value)} 以下です。アナウンス文を短くしてから保存してください。");
+                $"{outputProfile.Label} に登録できるファイルサイズは {FormatBytes(outputProfile.MaxFileSizeBytes.Value)} 以下です。アナウンス文を短くしてから保存してください。");
         }
 
         if (outputProfile.MaxDurationSeconds is not null)
@@ -646,6 +646,22 @@ public partial class MainWindow : Window
             ParseProsodySegments(text)
                 .Select(segment => segment.Text)
                 .Where(segmentText => !string.IsNullOrWhiteSpace(segmentText)));
+    }
+
+    /// <summary>
+    /// Reads "[digits]" starting at the "[" at index. Anything else returns false, so the "[" stays
+    /// text. The pause is kept within the custom pause box's 0 to 5000 ms.
+    /// </summary>
+    private static bool TryReadPauseMarker(string line, int index, out int ms, out int closingIndex)
+    {
+        ms = 0;
+        closingIndex = line.IndexOf(']', index + 1);
+        if (closingIndex < 0 ||
+            !int.TryParse(line.AsSpan(index + 1, closingIndex - index - 1), System.Globalization.NumberStyles.None,
+                System.Globalization.CultureInfo.InvariantCulture, out var value))
+            return false;
+        ms = Math.Clamp(value, 0, 5000);
+        return true;
     }
 
     private static List<ProsodySegment> ParseProsodyLine(string line)

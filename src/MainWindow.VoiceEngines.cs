@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -289,6 +290,89 @@ public partial class MainWindow
         throw new InvalidOperationException(candidates.Any(IsLocalVoiceVoxApiUrl)
             ? $"VOICEVOXを起動しましたが、起動済みの接続先を検出できませんでした。ローカル接続先: {configured}"
             : $"VOICEVOXを起動しましたが、このアプリから接続できるローカルAPIを検出できませんでした。ローカル接続先: {configured}");
+    }
+
+    private static bool IsLocalVoiceVoxApiUrl(string url) =>
+        Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.IsLoopback;
+
+    private static Uri BuildUri(string baseUrl, string pathAndQuery) => new(baseUrl.TrimEnd('/') + pathAndQuery);
+
+    private static Task<string> GetErrorBodyAsync(HttpResponseMessage response) => response.Content.ReadAsStringAsync();
+
+    private async void StartLocalEnginePreparation()
+    {
+        var provider = GetSelectedValue(ProviderBox, "voicevox");
+        if (!LocalEngineLauncher.Engines.ContainsKey(provider)) return;
+        try
+        {
+            var progress = new Progress<string>(message => { if (!_closed) StatusText.Text = message; });
+            if (!await _engines.EnsureRunningAsync(provider, EndpointBox.Text, progress, _preparationCancellation.Token) ||
+                _closed || GetSelectedValue(ProviderBox, "voicevox") != provider)
+                return;
+            if (IsVoiceVoxCompatibleProvider(provider)) await LoadVoiceVoxCompatibleSpeakersAsync(provider);
+            else await LoadLocalEngineSpeakersAsync(provider);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            if (!_closed) StatusText.Text = ex.Message;
+        }
+        catch (OperationCanceledException) { }
+    }
+
+    private async Task LoadLocalEngineSpeakersAsync(string provider)
+    {
+        var previousSpeaker = GetSelectedValue(SpeakerBox, "");
+        var baseUrl = GetEndpoint(GetDefaultEndpoint(provider));
+        try
+        {
+            var speakers = new List<SelectItem>();
+            using var response = await LocalClient.GetAsync(BuildUri(baseUrl, provider == "coeiroink" ? "/v1/speakers" : "/models/info"));
+            string body = await GetErrorBodyAsync(response);
+            response.EnsureSuccessStatusCode();
+            if (provider == "coeiroink")
+            {
+                foreach (var speaker in JsonNode.Parse(body)?.AsArray() ?? [])
+                    foreach (var style in speaker?["styles"]?.AsArray() ?? [])
+                        speakers.Add(new($"{speaker!["speakerUuid"]}|{style!["styleId"]}", $"{speaker["speakerName"]} {style["styleName"]}"));
+            }
+            else
+            {
+                // Every speaker of a model shares that model's styles.
+                foreach (var (modelId, model) in JsonNode.Parse(body)?.AsObject() ?? [])
+                {
+                    var styles = model?["style2id"]?.AsObject().Select(style => style.Key).ToList() ?? [];
+                    foreach (var (speakerId, name) in model?["id2spk"]?.AsObject() ?? [])
+                    {
+                        var value = $"{modelId}|{speakerId}";
+                        speakers.Add(new(value, name?.ToString() ?? value));
+                        _styleBertStyles[value] = styles;
+                    }
+                }
+            }
+            if (speakers.Count > 0) SetSpeakerItems(speakers, previousSpeaker);
+            UpdateStyleBertStyleItems();
+            StatusText.Text = $"話者を読み込みました（{speakers.Count}件）。";
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException)
+        {
+            StatusText.Text = $"{provider} が起動していないため、候補を表示しています。";
+        }
+    }
+
+    private async void StartIrodoriPreparation()
+    {
+        if (GetSelectedValue(ProviderBox, "voicevox") != "irodori") return;
+        try
+        {
+            var progress = new Progress<string>(message => { if (!_closed) StatusText.Text = message; });
+            var ready = await _irodori.PrepareAsync(EndpointBox.Text, progress, _preparationCancellation.Token);
+            if (!_closed) StatusText.Text = ready ? "Irodoriの準備ができました。" : "Irodoriの環境が見つかりません。環境フォルダーを確認してください。";
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            if (!_closed) StatusText.Text = ex.Message;
+        }
+        catch (OperationCanceledException) { }
     }
 
     private static async Task<bool> WaitForLocalApiAsync(string baseUrl, TimeSpan timeout)

@@ -3,11 +3,13 @@ using System.IO;
 using System.Media;
 using System.Net.Http;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using TelephonyVoiceStudio.Speech;
+using static TelephonyVoiceStudio.Converters.FfmpegAudioConverter;
 
 namespace TelephonyVoiceStudio;
 
@@ -47,7 +49,16 @@ public partial class MainWindow : System.Windows.Window
     /// </summary>
     private const int ShowWindowMinimize = 6;
 
+    /// <summary>
+    /// The style names of /speakers that the emotion list offers.
+    /// </summary>
+    private static readonly HashSet<string> VoiceVoxEmotions = new(StringComparer.Ordinal) { "happy", "sad", "angry", "relieved" };
+    private static readonly string[] VoiceVoxEndpointCandidates = [DefaultVoiceVoxBaseUrl, "http://localhost:50021", "http://127.0.0.1:50121"];
+    private static readonly HttpClient LocalClient = new() { Timeout = TimeSpan.FromMinutes(5) };
+    private static readonly UTF8Encoding StrictUtf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
+
     private bool _voiceVoxLaunchAttempted;
+    private bool _voiceVoxLaunchedByThisApp;
     private bool _suppressProviderSelectionLoad;
     private bool _suppressAnnouncementPresetTracking;
     private Process? _launchedVoiceVoxProcess;
@@ -400,7 +411,8 @@ public partial class MainWindow : System.Windows.Window
 
             StartIrodoriPreparation();
             StartLocalEnginePreparation();
-            await EnsureVoiceVoxReadyAsync(showWhenLoaded: true);
+            if (GetSelectedValue(ProviderBox, "voicevox") == "voicevox")
+                await EnsureVoiceVoxReadyAsync(showStatusOnly: true);
         };
         Closed += (_, _) =>
         {
@@ -538,5 +550,46 @@ public partial class MainWindow : System.Windows.Window
         // ShowDialog returns bool?, so only an explicit true (not false or null) changes the path.
         if (dialog.ShowDialog(this) == true)
             OutputPathTextBox.Text = dialog.FileName;
+    }
+
+    private static string GetSelectedValue(ComboBox comboBox, string fallback) =>
+        comboBox.SelectedValue?.ToString() ?? fallback;
+
+    private int GetLineBreakPauseMilliseconds() => (int)Math.Round(LineBreakPauseSlider.Value);
+
+    private void UpdateSliderLabels()
+    {
+        PitchValueText.Text = $"{PitchSlider.Value:0}%";
+        SpeedValueText.Text = $"{SpeedSlider.Value:0}%";
+        VolumeValueText.Text = $"{VolumeSlider.Value:0}%";
+        IntonationValueText.Text = $"{IntonationSlider.Value:0}%";
+        SentencePauseValueText.Text = $"{SentencePauseSlider.Value:0}%";
+        LineBreakPauseValueText.Text = $"{GetLineBreakPauseMilliseconds()}ms";
+    }
+
+    private void UpdateLoadedFileLabels()
+    {
+        AnnouncementFileText.Text = _announcementFilePath is null
+            ? "アナウンス文ファイル: 未読み込み"
+            : $"アナウンス文ファイル: {Path.GetFileName(_announcementFilePath)}";
+        VoiceSettingsFileText.Text = _voiceSettingsDisplayPath is null
+            ? "音声設定: 未読み込み"
+            : $"音声設定: {_voiceSettingsDisplayLabel}（{Path.GetFileName(_voiceSettingsDisplayPath)}）";
+    }
+
+    private void SetVoiceSettingsDisplaySource(string label, string path)
+    {
+        _voiceSettingsDisplayLabel = label;
+        _voiceSettingsDisplayPath = path;
+        UpdateLoadedFileLabels();
+    }
+
+    private void CenterOnWorkArea()
+    {
+        var area = SystemParameters.WorkArea;
+        Width = Math.Min(Width, area.Width);
+        Height = Math.Min(Height, area.Height);
+        Left = area.Left + (area.Width - Width) / 2;
+        Top = area.Top + (area.Height - Height) / 2;
     }
 }

@@ -15,6 +15,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using TelephonyVoiceStudio.Speech;
+using static TelephonyVoiceStudio.Converters.FfmpegAudioConverter;
 
 namespace TelephonyVoiceStudio;
 

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TelephonyVoiceStudio;
+
+public partial class App : Application
+{
+}
