@@ -552,6 +552,105 @@ public partial class MainWindow : System.Windows.Window
             OutputPathTextBox.Text = dialog.FileName;
     }
 
+    private async void PreviewButton_Click(object sender, RoutedEventArgs e)
+    {
+        await RunSpeechJobAsync(async token =>
+        {
+            var wav = await GenerateSpeechAsync(token);
+            if (_closed) return;
+            _previewPlayer?.Stop();
+            _previewPlayer?.Dispose();
+            _previewPath ??= Path.Combine(Path.GetTempPath(), $"telephony-voice-preview-{Guid.NewGuid():N}.wav");
+            await File.WriteAllBytesAsync(_previewPath, wav, token);
+            _previewPlayer = new SoundPlayer(_previewPath);
+            _previewPlayer.Play();
+            StatusText.Text = "試聴しています。";
+        });
+    }
+
+    private async void SaveButton_Click(object sender, RoutedEventArgs e)
+    {
+        var profile = GetSelectedOutputProfile();
+        var outputPath = OutputPathTextBox.Text.Trim();
+        if (outputPath.Length == 0)
+        {
+            StatusText.Text = "保存先を指定してください。";
+            return;
+        }
+
+        await RunSpeechJobAsync(async token =>
+        {
+            // Audio made for the same text and voice settings is reused, whatever the output
+            // profile.
+            var wav = _lastSpeechKey == GetSpeechKey() && _lastSpeechWav is not null
+                ? _lastSpeechWav
+                : await GenerateSpeechAsync(token);
+            StatusText.Text = $"{profile.Label} 向けに変換しています…";
+            var audio = await Task.Run(() => ConvertForOutputProfile(wav, profile), token);
+            await File.WriteAllBytesAsync(outputPath, audio, token);
+            StatusText.Text = $"保存しました: {outputPath}";
+        });
+    }
+
+    private void CancelButton_Click(object sender, RoutedEventArgs e)
+    {
+        _speechCancellation?.Cancel();
+    }
+
+    /// <summary>
+    /// Runs one preview or save at a time, with the buttons that start another disabled. Errors and
+    /// cancellation end in the status line.
+    /// </summary>
+    private async Task RunSpeechJobAsync(Func<CancellationToken, Task> job)
+    {
+        if (_busy) return;
+        _speechCancellation = new CancellationTokenSource();
+        _busy = true;
+        PreviewButton.IsEnabled = SaveButton.IsEnabled = false;
+        CancelButton.IsEnabled = true;
+        try
+        {
+            await job(_speechCancellation.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            if (!_closed) StatusText.Text = "取り消しました。";
+        }
+        catch (Exception ex)
+        {
+            if (!_closed) StatusText.Text = ex.Message;
+        }
+        finally
+        {
+            _busy = false;
+            PreviewButton.IsEnabled = SaveButton.IsEnabled = true;
+            CancelButton.IsEnabled = false;
+            PreviewButton.ToolTip = null;
+        }
+    }
+
+    private async Task<byte[]> GenerateSpeechAsync(CancellationToken token)
+    {
+        var key = GetSpeechKey();
+        StatusText.Text = "音声を作成しています…";
+        // Not every engine call takes the token, so the wait ends on cancel even when the call
+        // does not.
+        var wav = await RequestSpeechAsync().WaitAsync(token);
+        _lastSpeechKey = key;
+        _lastSpeechWav = wav;
+        return wav;
+    }
+
+    /// <summary>
+    /// The text and every voice setting, but not the output profile: saving in another profile
+    /// reuses the audio.
+    /// </summary>
+    private string GetSpeechKey() => JsonSerializer.Serialize(new
+    {
+        AnnouncementTextBox.Text,
+        Settings = CaptureVoiceEngineSettings() with { OutputProfile = "", AnnouncementVoicePreset = "" }
+    });
+
     private static string GetSelectedValue(ComboBox comboBox, string fallback) =>
         comboBox.SelectedValue?.ToString() ?? fallback;
 
