@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Win32;
 using TelephonyVoiceStudio.Converters;
 using TelephonyVoiceStudio.Serialization;
 using TelephonyVoiceStudio.Speech;
@@ -92,6 +93,124 @@ public partial class MainWindow : Window
         }
         CustomPauseBox.Text = Math.Clamp(settings.CustomPause, 0, 5000).ToString();
         UpdateSliderLabels();
+    }
+
+    private async void OpenAnnouncementButton_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFileDialog { Title = "アナウンス文を開く", Filter = "アナウンス文 (*.txt)|*.txt|すべてのファイル (*.*)|*.*" };
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            var (settingsJson, text) = AnnouncementFileText.Read(
+                await File.ReadAllTextAsync(dialog.FileName, StrictUtf8), AnnouncementSettingsMarker, AnnouncementTextMarker);
+            if (settingsJson is not null && JsonSerializer.Deserialize<VoiceEngineSettings>(settingsJson) is { } settings)
+                await ApplyVoiceEngineSettingsAsync(settings);
+            AnnouncementTextBox.Text = text;
+            _announcementFilePath = dialog.FileName;
+            UpdateLoadedFileLabels();
+            StatusText.Text = $"アナウンス文を開きました: {dialog.FileName}";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or DecoderFallbackException or JsonException or InvalidOperationException)
+        {
+            StatusText.Text = $"アナウンス文を開けませんでした: {ex.Message}";
+        }
+    }
+
+    private async void SaveAnnouncementButton_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new SaveFileDialog
+        {
+            Title = "アナウンス文を保存",
+            Filter = "アナウンス文 (*.txt)|*.txt",
+            FileName = Path.GetFileName(_announcementFilePath ?? "アナウンス文.txt"),
+            AddExtension = true,
+            DefaultExt = ".txt",
+        };
+        if (dialog.ShowDialog(this) != true) return;
+        var content = new AnnouncementFileContent(AnnouncementTextBox.Text, CaptureVoiceEngineSettings());
+        try
+        {
+            await File.WriteAllTextAsync(dialog.FileName, AnnouncementFileText.Write(
+                AnnouncementSettingsMarker,
+                JsonSerializer.Serialize(content.Settings, new JsonSerializerOptions { WriteIndented = true }),
+                AnnouncementTextMarker,
+                content.Text), StrictUtf8);
+            _announcementFilePath = dialog.FileName;
+            UpdateLoadedFileLabels();
+            StatusText.Text = $"アナウンス文を音声設定と一緒に保存しました: {dialog.FileName}";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusText.Text = $"アナウンス文を保存できませんでした: {ex.Message}";
+        }
+    }
+
+    private async void OpenVoiceSettingsButton_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFileDialog { Title = "音声設定を開く", Filter = "音声設定 (*.json)|*.json" };
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            var settings = JsonSerializer.Deserialize<VoiceEngineSettings>(await File.ReadAllTextAsync(dialog.FileName, StrictUtf8))
+                ?? throw new InvalidOperationException("音声設定がありません。");
+            await ApplyVoiceEngineSettingsAsync(settings);
+            _voiceSettingsFilePath = dialog.FileName;
+            SetVoiceSettingsDisplaySource("設定ファイル", dialog.FileName);
+            StatusText.Text = $"音声設定を読み込みました: {dialog.FileName}";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or DecoderFallbackException or JsonException or InvalidOperationException)
+        {
+            StatusText.Text = $"音声設定を読み込めませんでした: {ex.Message}";
+        }
+    }
+
+    private async void SaveVoiceSettingsButton_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new SaveFileDialog
+        {
+            Title = "音声設定を保存",
+            Filter = "音声設定 (*.json)|*.json",
+            FileName = Path.GetFileName(_voiceSettingsFilePath ?? "音声設定.json"),
+            AddExtension = true,
+            DefaultExt = ".json",
+        };
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            await WriteVoiceEngineSettingsAsync(dialog.FileName, CaptureVoiceEngineSettings());
+            _voiceSettingsFilePath = dialog.FileName;
+            SetVoiceSettingsDisplaySource("設定ファイル", dialog.FileName);
+            StatusText.Text = $"音声設定を保存しました: {dialog.FileName}";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusText.Text = $"音声設定を保存できませんでした: {ex.Message}";
+        }
+    }
+
+    private async void SaveDefaultVoiceSettingsButton_Click(object sender, RoutedEventArgs e)
+    {
+        var path = GetDefaultVoiceSettingsPath();
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            await WriteVoiceEngineSettingsAsync(path, CaptureVoiceEngineSettings());
+            SetVoiceSettingsDisplaySource("既定設定", path);
+            StatusText.Text = "現在の音声設定を既定として保存しました。次回の起動時に読み込みます。";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusText.Text = $"既定の音声設定を保存できませんでした: {ex.Message}";
+        }
+    }
+
+    private void InsertPauseButton_Click(object sender, RoutedEventArgs e)
+    {
+        var marker = $"[{GetCustomPauseValue()}]";
+        var caret = AnnouncementTextBox.CaretIndex;
+        AnnouncementTextBox.Text = AnnouncementTextBox.Text.Insert(caret, marker);
+        AnnouncementTextBox.CaretIndex = caret + marker.Length;
+        AnnouncementTextBox.Focus();
     }
 
     private int GetCustomPauseValue()

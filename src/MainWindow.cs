@@ -668,10 +668,10 @@ public partial class MainWindow : System.Windows.Window
 
     private void UpdateLoadedFileLabels()
     {
-        AnnouncementFileText.Text = _announcementFilePath is null
+        AnnouncementFileNameText.Text = _announcementFilePath is null
             ? "アナウンス文ファイル: 未読み込み"
             : $"アナウンス文ファイル: {Path.GetFileName(_announcementFilePath)}";
-        VoiceSettingsFileText.Text = _voiceSettingsDisplayPath is null
+        VoiceSettingsSourceText.Text = _voiceSettingsDisplayPath is null
             ? "音声設定: 未読み込み"
             : $"音声設定: {_voiceSettingsDisplayLabel}（{Path.GetFileName(_voiceSettingsDisplayPath)}）";
     }
