@@ -312,11 +312,11 @@ public partial class MainWindow
             if (IsVoiceVoxCompatibleProvider(provider)) await LoadVoiceVoxCompatibleSpeakersAsync(provider);
             else await LoadLocalEngineSpeakersAsync(provider);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (OperationCanceledException) { }
+        catch (Exception ex)
         {
             if (!_closed) StatusText.Text = ex.Message;
         }
-        catch (OperationCanceledException) { }
     }
 
     private async Task LoadLocalEngineSpeakersAsync(string provider)
@@ -368,11 +368,11 @@ public partial class MainWindow
             var ready = await _irodori.PrepareAsync(EndpointBox.Text, progress, _preparationCancellation.Token);
             if (!_closed) StatusText.Text = ready ? "Irodoriの準備ができました。" : "Irodoriの環境が見つかりません。環境フォルダーを確認してください。";
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (OperationCanceledException) { }
+        catch (Exception ex)
         {
             if (!_closed) StatusText.Text = ex.Message;
         }
-        catch (OperationCanceledException) { }
     }
 
     private static async Task<bool> WaitForLocalApiAsync(string baseUrl, TimeSpan timeout)
