@@ -678,6 +678,8 @@ public partial class MainWindow : Window
             return;
         }
 
+        // "flat" holds the last moras at the first voiced pitch among them.
+        var levelPitch = pitchedMoras.Select(mora => GetJsonDouble(mora, "pitch")).FirstOrDefault(pitch => pitch > 0);
         // Ratios run 1/3, 2/3, 1 over three moras, so the change grows toward the final mora. For
         // example, "rise" turns pitches of 5.0 into about 5.0167, 5.0333 and 5.05.
         for (var index = 0; index < pitchedMoras.Count; index++)
@@ -694,7 +696,7 @@ public partial class MainWindow : Window
             {
                 "rise" => pitch + 0.05 * ratio,
                 "fall" => Math.Max(0.01, pitch - 0.06 * ratio),
-                "flat" => pitch * (1 - 0.18 * ratio),
+                "flat" => levelPitch,
                 _ => pitch
             };
 

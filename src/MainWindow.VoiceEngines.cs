@@ -190,7 +190,7 @@ public partial class MainWindow
                 if (engineValues.Count > 0)
                 {
                     SetEngineItems(engineValues);
-                    if (engineValues.Any(item => item.Value == previousEmotion)) EngineBox.SelectedValue = previousEmotion;
+                    if (engineValues.Any(item => item.Value == previousEngine)) EngineBox.SelectedValue = previousEngine;
                 }
             }
             if (provider == "voicevox")

@@ -114,6 +114,8 @@ internal sealed class LocalEngineLauncher : IDisposable
             if (await IsRespondingAsync(engine, CancellationToken.None)) return true;
             await Task.Delay(1000);
         }
+        // The slow engine is ended, so the next attempt does not start a second one on the same port.
+        try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
         throw new InvalidOperationException($"{engine.Label}が{StartTimeout.TotalMinutes:0}分以内に起動しませんでした。");
     }
 
