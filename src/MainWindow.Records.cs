@@ -77,13 +77,13 @@ public partial class MainWindow
         public string Speaker { get; init; } = DefaultVoiceVoxSpeaker;
         public string Engine { get; init; } = DefaultVoiceVoxEngine;
         public string Emotion { get; init; } = DefaultVoiceVoxEmotion;
-        public int EmotionLevel { get; init; } = 2;
+        public int EmotionLevel { get; init; } = DefaultEmotionLevel;
         public double Pitch { get; init; } = DefaultPitch;
         public double Speed { get; init; } = DefaultSpeed;
         public double Volume { get; init; } = DefaultVolume;
-        public double Intonation { get; init; } = 115;
+        public double Intonation { get; init; } = DefaultIntonation;
         public string EndingTone { get; init; } = "natural";
-        public double SentencePause { get; init; } = 115;
+        public double SentencePause { get; init; } = DefaultSentencePause;
         public double LineBreakPause { get; init; } = DefaultLineBreakPause;
         public string Dialect { get; init; } = "standard";
         public string AnnouncementVoicePreset { get; init; } = "custom";

@@ -82,8 +82,8 @@ public partial class MainWindow : Window
             PitchSlider.Value = ClampSliderValue(PitchSlider, settings.Pitch, DefaultPitch);
             SpeedSlider.Value = ClampSliderValue(SpeedSlider, settings.Speed, DefaultSpeed);
             VolumeSlider.Value = ClampSliderValue(VolumeSlider, settings.Volume, DefaultVolume);
-            IntonationSlider.Value = ClampSliderValue(IntonationSlider, settings.Intonation, 115);
-            SentencePauseSlider.Value = ClampSliderValue(SentencePauseSlider, settings.SentencePause, 115);
+            IntonationSlider.Value = ClampSliderValue(IntonationSlider, settings.Intonation, DefaultIntonation);
+            SentencePauseSlider.Value = ClampSliderValue(SentencePauseSlider, settings.SentencePause, DefaultSentencePause);
             LineBreakPauseSlider.Value = ClampSliderValue(LineBreakPauseSlider, settings.LineBreakPause, DefaultLineBreakPause);
             SetAnnouncementVoicePreset(settings.AnnouncementVoicePreset);
         }
@@ -480,7 +480,7 @@ public partial class MainWindow : Window
     {
         // Zero or a negative value means 2. Anything else is kept within 1 to 4, so 7 becomes 4.
         // SelectedItem is set to a boxed int, so the items must be ints.
-        level = Math.Clamp(level <= 0 ? 2 : level, 1, 4);
+        level = Math.Clamp(level <= 0 ? DefaultEmotionLevel : level, 1, 4);
         EmotionLevelBox.SelectedItem = level;
     }
 
@@ -598,7 +598,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var multiplier = Math.Clamp(SentencePauseSlider.Value / DefaultVolume, 0.6, 2.2);
+        var multiplier = Math.Clamp(SentencePauseSlider.Value / 100.0, 0.6, 2.2);
         ScaleJsonNumber(pauseMora, "vowel_length", multiplier, 0.02, 2);
         ScaleJsonNumber(pauseMora, "consonant_length", multiplier, 0, 2);
     }

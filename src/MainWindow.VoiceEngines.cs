@@ -156,9 +156,8 @@ public partial class MainWindow
             {
                 await EnsureVoiceVoxReadyAsync(showStatusOnly: true);
             }
-            string url = BuildUri(baseUrl, "/speakers").ToString();
-            using var response = await LocalClient.GetAsync(url);
-            string body = await GetErrorBodyAsync(response);
+            using var response = await LocalClient.GetAsync(BuildUri(baseUrl, "/speakers"));
+            string body = await ReadResponseBodyAsync(response);
             response.EnsureSuccessStatusCode();
             var speakers = new List<SelectItem>();
             var speakerStyles = new Dictionary<string, List<SelectItem>>(StringComparer.Ordinal);
@@ -206,7 +205,7 @@ public partial class MainWindow
                 // The empty "none" entry always comes first, so a valid selection exists even when
                 // no emotion matches.
                 var emotionItems = new List<SelectItem> { new("", "なし") };
-                emotionItems.AddRange([.. emotions.Select(emotion => new SelectItem(
+                emotionItems.AddRange(emotions.Select(emotion => new SelectItem(
                     emotion,
                     emotion switch
                     {
@@ -215,7 +214,7 @@ public partial class MainWindow
                         "angry" => "怒り",
                         "relieved" => "安心",
                         _ => "感情"
-                    }))]);
+                    })));
                 EmotionBox.ItemsSource = emotionItems;
                 var preferredEmotion = !string.IsNullOrEmpty(previousEmotion) && emotionItems.Any(item => item.Value == previousEmotion)
                     ? previousEmotion
@@ -297,7 +296,7 @@ public partial class MainWindow
 
     private static Uri BuildUri(string baseUrl, string pathAndQuery) => new(baseUrl.TrimEnd('/') + pathAndQuery);
 
-    private static Task<string> GetErrorBodyAsync(HttpResponseMessage response) => response.Content.ReadAsStringAsync();
+    private static Task<string> ReadResponseBodyAsync(HttpResponseMessage response) => response.Content.ReadAsStringAsync();
 
     private async void StartLocalEnginePreparation()
     {
@@ -327,7 +326,7 @@ public partial class MainWindow
         {
             var speakers = new List<SelectItem>();
             using var response = await LocalClient.GetAsync(BuildUri(baseUrl, provider == "coeiroink" ? "/v1/speakers" : "/models/info"));
-            string body = await GetErrorBodyAsync(response);
+            string body = await ReadResponseBodyAsync(response);
             response.EnsureSuccessStatusCode();
             if (provider == "coeiroink")
             {
@@ -414,8 +413,8 @@ public partial class MainWindow
         [
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "VOICEVOX", "VOICEVOX.exe"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "VOICEVOX Nemo", "VOICEVOX Nemo.exe"),
-            Path.Combine([Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "WinGet", "Links", "VOICEVOX.exe"]),
-            Path.Combine([Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "WinGet", "Links", "VOICEVOX Nemo.exe"]),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "WinGet", "Links", "VOICEVOX.exe"),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "WinGet", "Links", "VOICEVOX Nemo.exe"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "VOICEVOX", "VOICEVOX.exe"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "VOICEVOX Nemo", "VOICEVOX Nemo.exe"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "VOICEVOX", "VOICEVOX.exe"),
@@ -442,8 +441,7 @@ public partial class MainWindow
                     // created since the last attempt.
                     target.Refresh();
                     if (target.MainWindowHandle == IntPtr.Zero) continue;
-                    // 6 is SW_MINIMIZE.
-                    _ = ShowWindow(target.MainWindowHandle, 6);
+                    _ = ShowWindow(target.MainWindowHandle, ShowWindowMinimize);
                     minimized = true;
                 }
                 catch (InvalidOperationException)
@@ -591,7 +589,7 @@ public partial class MainWindow
     };
     private double GetEffectiveSpeedScale()
     {
-        var raw = SpeedSlider.Value / DefaultVolume;
+        var raw = SpeedSlider.Value / 100.0;
         raw *= GetDialectSpeedMultiplier();
         // The bonus is added after the dialect multiplier, so it is not scaled by it. At level 2
         // it adds 0.02.
@@ -601,7 +599,7 @@ public partial class MainWindow
     }
     private double GetEffectivePitchScale()
     {
-        var raw = (PitchSlider.Value - DefaultVolume) / DefaultLineBreakPause;
+        var raw = (PitchSlider.Value - 100.0) / 500.0;
         raw += GetDialectPitchOffset();
         var emotion = GetSelectedValue(EmotionBox, "");
         // The offset applies only on the emotional engine. At level 3 the default emotion adds
@@ -620,7 +618,7 @@ public partial class MainWindow
     }
     private double GetEffectiveIntonationScale()
     {
-        var raw = IntonationSlider.Value / DefaultVolume;
+        var raw = IntonationSlider.Value / 100.0;
         raw *= GetDialectIntonationMultiplier();
         if (GetSelectedValue(EngineBox, "natural") == DefaultVoiceVoxEngine)
         {
@@ -641,7 +639,7 @@ public partial class MainWindow
     /// <summary>
     /// Level 2 is used when nothing is selected.
     /// </summary>
-    private int GetEmotionLevel() => EmotionLevelBox.SelectedItem is int value ? value : 2;
+    private int GetEmotionLevel() => EmotionLevelBox.SelectedItem is int value ? value : DefaultEmotionLevel;
 
     /// <summary>
     /// These are raw slider values, not the effective scales. The endpoint keeps any trailing

@@ -13,7 +13,7 @@ using static TelephonyVoiceStudio.Converters.FfmpegAudioConverter;
 
 namespace TelephonyVoiceStudio;
 
-public partial class MainWindow : System.Windows.Window
+public partial class MainWindow : Window
 {
     /// <summary>
     /// Default endpoints for the local engines, all on loopback, so each engine is expected to run

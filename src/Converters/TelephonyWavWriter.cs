@@ -103,14 +103,13 @@ internal static class TelephonyWavWriter
         var kernel = new double[2 * half];
         for (var j = 0; j < kernel.Length; j++)
         {
-            const double pi = Math.PI;
             // x is the distance from the exact source position to this tap. The Blackman window
             // reaches zero at |x| = half, and such taps stay zero.
             var x = fraction - (j - half + 1);
             if (Math.Abs(x) >= half) continue;
             var argument = 2 * cutoff * x;
-            var sinc = argument == 0 ? 1 : Math.Sin(pi * argument) / (pi * argument);
-            var window = 0.42 + 0.5 * Math.Cos(pi * x / half) + 0.08 * Math.Cos(2 * pi * x / half);
+            var sinc = argument == 0 ? 1 : Math.Sin(Math.PI * argument) / (Math.PI * argument);
+            var window = 0.42 + 0.5 * Math.Cos(Math.PI * x / half) + 0.08 * Math.Cos(2 * Math.PI * x / half);
             kernel[j] = sinc * window;
         }
         return kernel;
@@ -187,27 +186,27 @@ internal static class TelephonyWavWriter
 
         // Each entry holds the peak absolute value of one 80-sample block, which is 10 ms at 8
         // kHz.
-        var rms = new int[wav.SampleCount / 80];
-        for (var index = 0; index < rms.Length; index++)
+        var blockPeaks = new int[wav.SampleCount / 80];
+        for (var index = 0; index < blockPeaks.Length; index++)
             for (var frame = 0; frame < 80; frame++)
-                rms[index] = Math.Max(rms[index], Math.Abs(Sample(index * 80 + frame)));
+                blockPeaks[index] = Math.Max(blockPeaks[index], Math.Abs(Sample(index * 80 + frame)));
 
-        if (rms.Take(4).Max() < 8192) return input;
+        if (blockPeaks.Take(4).Max() < 8192) return input;
         // The first block index followed by 40 blocks (400 ms) all at or below the threshold
         // decides the result. If either check below fails, the input is returned without trying
         // later indices.
-        for (var atomIndex = 2; atomIndex <= 20; atomIndex++)
+        for (var gapStart = 2; gapStart <= 20; gapStart++)
         {
-            if (rms.Skip(atomIndex).Take(40).Any(value => value > SilenceThreshold)) continue;
+            if (blockPeaks.Skip(gapStart).Take(40).Any(value => value > SilenceThreshold)) continue;
             // The two blocks just before the gap may carry at most 1.6% of the mean energy of the
             // first two blocks, so the opening spike has died away.
-            if (Energy((atomIndex - 2) * 80, atomIndex * 80) > Energy(0, 160) * 0.016) return input;
-            if (!HasSpeechAfter(atomIndex + 40)) return input;
+            if (Energy((gapStart - 2) * 80, gapStart * 80) > Energy(0, 160) * 0.016) return input;
+            if (!HasSpeechAfter(gapStart + 40)) return input;
 
             var replacement = (byte[])input.Clone();
-            // Samples from the start through block atomIndex are zeroed. For example, atomIndex 5
+            // Samples from the start through block gapStart are zeroed. For example, gapStart 5
             // clears 480 samples, which is 960 bytes.
-            var zeroUntil = (atomIndex + 1) * 80;
+            var zeroUntil = (gapStart + 1) * 80;
             Array.Clear(replacement, wav.DataOffset, zeroUntil * 2);
             // Fades the next 40 samples in from 1/40 to full gain, reading from the untouched
             // input. This ends by sample 1720 at most, inside the 6400-sample minimum.
@@ -222,10 +221,10 @@ internal static class TelephonyWavWriter
 
         // Looks for any 12-block window after the gap where at least 8 blocks exceed the
         // threshold.
-        bool HasSpeechAfter(int atomIndex)
+        bool HasSpeechAfter(int firstBlock)
         {
-            for (var position = atomIndex; position + 12 <= rms.Length; position++)
-                if (rms.Skip(position).Take(12).Count(value => value > SilenceThreshold) >= 8)
+            for (var position = firstBlock; position + 12 <= blockPeaks.Length; position++)
+                if (blockPeaks.Skip(position).Take(12).Count(value => value > SilenceThreshold) >= 8)
                     return true;
             return false;
         }

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using TelephonyVoiceStudio.Converters;
 
 namespace TelephonyVoiceStudio.Speech;
 
@@ -95,7 +96,7 @@ internal sealed class IrodoriClient : IDisposable
             {
                 throw new InvalidOperationException("Irodoriの話者と感情を選び直してください。");
             }
-            TelephonyVoiceStudio.Converters.FfmpegAudioConverter.ValidateVoiceSettings(settings.Pitch, settings.Speed, settings.Volume);
+            FfmpegAudioConverter.ValidateVoiceSettings(settings.Pitch, settings.Speed, settings.Volume);
             ValidateEnvironment(root, settings.Speaker);
             var python = FindPython(root)!;
             var referenceTime = File.GetLastWriteTimeUtc(Path.Combine(root, "voices", settings.Speaker + ".wav"));
@@ -114,7 +115,7 @@ internal sealed class IrodoriClient : IDisposable
             {
                 throw new InvalidOperationException("Irodoriの原稿は1〜2,000文字にしてください。長い案内は分けて保存してください。");
             }
-            TelephonyVoiceStudio.Converters.FfmpegAudioConverter.RequireFfmpeg();
+            FfmpegAudioConverter.RequireFfmpeg();
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(30));
             using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
             try
@@ -147,11 +148,11 @@ internal sealed class IrodoriClient : IDisposable
                     inputs.Add(wav);
                 }
                 var adjusted = new List<byte[]>();
-                foreach (var input in inputs) { adjusted.Add(await TelephonyVoiceStudio.Converters.FfmpegAudioConverter.ResampleForTelephonyAsync(
+                foreach (var input in inputs) { adjusted.Add(await FfmpegAudioConverter.ResampleForTelephonyAsync(
                     input, cancellation.Token, settings.Pitch, settings.Speed, settings.Volume)); }
-                var combined = TelephonyVoiceStudio.Converters.TelephonyWavWriter.ConcatPcmWavsWithSilence(adjusted,
+                var combined = TelephonyWavWriter.ConcatPcmWavsWithSilence(adjusted,
                     parts.Select(part => part.PauseAfterMs).ToList());
-                combined = TelephonyVoiceStudio.Converters.TelephonyWavWriter.SuppressIsolatedLeadingTransient(combined);
+                combined = TelephonyWavWriter.SuppressIsolatedLeadingTransient(combined);
                 cancellation.Token.ThrowIfCancellationRequested();
                 _cacheKey = key; _cache = combined;
                 return combined;
@@ -215,14 +216,14 @@ internal sealed class IrodoriClient : IDisposable
             var line = await process.StandardOutput.ReadLineAsync(token)
                 ?? throw new InvalidOperationException("Irodoriが終了しました。環境フォルダーとモデルを確認してください。" + Diagnostics());
             using var document = JsonDocument.Parse(line);
-            var root_ = document.RootElement;
-            if (root_.GetProperty("id").GetString() != id) { throw new InvalidOperationException("Irodoriから対応しない応答を受信しました。"); }
-            if (root_.TryGetProperty("error", out var error)) { throw new InvalidOperationException("Irodori: " + error.GetString()); }
+            var reply = document.RootElement;
+            if (reply.GetProperty("id").GetString() != id) { throw new InvalidOperationException("Irodoriから対応しない応答を受信しました。"); }
+            if (reply.TryGetProperty("error", out var error)) { throw new InvalidOperationException("Irodori: " + error.GetString()); }
             // Status lines are progress updates only. The loop ends at the first line that has
             // neither "status" nor "error".
-            if (root_.TryGetProperty("status", out var status)) { onStatus(status.GetString() ?? ""); continue; }
+            if (reply.TryGetProperty("status", out var status)) { onStatus(status.GetString() ?? ""); continue; }
             _prepared = true;
-            return root_.Clone();
+            return reply.Clone();
         }
     }
 
