@@ -733,7 +733,7 @@ public partial class MainWindow : Window
     {
         var segments = new List<ProsodySegment>();
 
-        // 改行は、全角／半角の「|」や「[300]」と同じ無音ポーズ指定として扱う。
+        // A line break is a silent pause, like a full- or half-width "|" or "[300]".
         var lines = text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n').Split('\n');
 
         for (var lineIndex = 0; lineIndex < lines.Length; lineIndex++)
@@ -797,7 +797,7 @@ public partial class MainWindow : Window
             var trimmed = text.Trim();
             if (string.IsNullOrWhiteSpace(trimmed))
             {
-                // 空文字の間隔指定は直前の文へ結合し、連続する「||」で空の音声を作らない。
+                // A pause with no text joins the previous segment, so "||" makes no empty audio.
                 if (segments.Count > 0)
                 {
                     var previous = segments[^1];

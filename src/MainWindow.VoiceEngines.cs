@@ -71,7 +71,7 @@ public partial class MainWindow
             EmotionBox.SelectedValue = "";
             EmotionBox.IsEnabled = false;
             EmotionLevelBox.IsEnabled = false;
-            EngineBox.IsEnabled = azure;   // AzureのみMSTTSスタイルを選択可
+            EngineBox.IsEnabled = azure;   // Only Azure voices have speaking styles
             SpeakingTab.ToolTip = "高さ・速さ・音量・改行間を設定できます。抑揚・語尾・句点間・方言は未対応です。";
             AnnouncementPresetPanel.ToolTip = "このプリセットはローカルの音声エンジン用です。";
             EngineBox.ToolTip = azure ? "声によっては接客・ニュース等の話し方を選べます。" : null;

@@ -167,7 +167,7 @@ public partial class MainWindow : Window
             query["intonationScale"] = Math.Clamp(GetEffectiveIntonationScale(), 0.5, 2.0);
             // Volume is relative to DefaultVolume, so the slider at DefaultVolume sends 1.0.
             query["volumeScale"] = Math.Clamp(VolumeSlider.Value / DefaultVolume, 0.5, 2.0);
-            // VOICEVOX系の既定24kHzへ揃え、電話メディアゲートでの再サンプリングを減らす。
+            // The VOICEVOX default of 24 kHz saves a resampling step in the phone media gateway.
             query["outputSamplingRate"] = 24000;
             query["outputStereo"] = false;
             // Runs after the scale fields are set, so any of them it writes takes precedence.

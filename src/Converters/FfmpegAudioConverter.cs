@@ -33,7 +33,7 @@ internal static class FfmpegAudioConverter
         if (pitch != 100)
             filters.Add("aresample=48000,asetrate=" + Number(48000d * pitch / 100));
 
-        // atempo は単一フィルタでは 0.5〜2 だけを受け持つため、帯域外は分けて掛ける。
+        // One atempo filter covers only 0.5 to 2, so a tempo outside that is split over several.
         var tempo = speed / pitch;
         // Speed 400 and pitch 50 give tempo 8. The loop adds two atempo=2 stages and the remaining
         // 2 becomes a third below.
@@ -46,9 +46,9 @@ internal static class FfmpegAudioConverter
         if (Math.Abs(tempo - 1) > 0.000001) filters.Add("atempo=" + Number(tempo));
 
         if (volume != 100) filters.Add("volume=" + Number(volume / 100));
-        // 音量を上げたときだけ、信号レベルを1未満へ収める。
+        // Only a raised volume needs the level held below 1.
         if (volume > 100) filters.Add("alimiter=limit=0.98:level=false:latency=true");
-        // 8kHz変換の直前に置き、高さ・速さ・音量の調整で帯域外へ出た音を折り返し歪みにしない。
+        // Last before 8 kHz, so sound pushed out of band by the changes above does not alias.
         filters.Add("aresample=8000:filter_size=64:phase_shift=10:cutoff=0.90");
         return string.Join(",", filters);
     }
@@ -100,7 +100,7 @@ internal static class FfmpegAudioConverter
     }
 
     /// <summary>
-    /// ffmpeg.exe を外部プロセスとして利用し、NAKAYO NYC-Xのシステム応答に従うADTS/AAC-LC形式へ変換する。
+    /// Converts to the ADTS/AAC-LC format of NAKAYO NYC-X system responses by running ffmpeg.exe.
     /// </summary>
     public static byte[] ConvertPcmWavToNakayoAac(byte[] sourceWav)
     {
@@ -123,7 +123,7 @@ internal static class FfmpegAudioConverter
 
         try
         {
-            // AAC-LC / 8kHz / mono の組み合わせを明示する。
+            // AAC-LC, 8 kHz and mono are all given explicitly.
             var start = new ProcessStartInfo
             {
                 FileName = ffmpeg,
@@ -202,14 +202,14 @@ internal static class FfmpegAudioConverter
             }
             catch (ArgumentException)
             {
-                // PATH には不正な項目が混ざることがあるため、その項目だけを無視する。
+                // PATH can hold invalid entries; only such an entry is skipped.
             }
         }
         return null;
     }
 
     /// <summary>
-    /// WAVヘッダを明示的に読み、PCM音声として再生時間を計算する（ハードコードした固定値は使わない）。
+    /// Reads the duration of the PCM audio from the WAV header rather than assuming a fixed format.
     /// </summary>
     private static double GetPcmWavDurationSeconds(byte[] wav)
     {

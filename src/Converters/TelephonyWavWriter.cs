@@ -171,8 +171,8 @@ internal static class TelephonyWavWriter
     }
 
     /// <summary>
-    /// 応答冒頭に現れる孤立した強いスパイクを検出し、
-    /// その区間を無音にしてから続く音声をフェードインさせる。
+    /// Finds an isolated strong spike at the start of a reply,
+    /// silences it and fades in the audio that follows.
     /// </summary>
     internal static byte[] SuppressIsolatedLeadingTransient(byte[] input)
     {
@@ -444,7 +444,7 @@ internal static class TelephonyWavWriter
     {
         var frameSize = channels * sampleWidth;
         var silence = new byte[frameCount * frameSize];
-        // 8ビットPCMは符号なしのため、無音は128。
+        // 8-bit PCM is unsigned, so silence is 128.
         if (sampleWidth == 1) Array.Fill(silence, (byte)128);
         return silence;
     }

@@ -168,7 +168,7 @@ internal sealed class IrodoriClient : IDisposable
         finally { _gate.Release(); }
     }
 
-    /// <summary>初回生成までの暖機と、env変更への自動追従。</summary>
+    /// <summary>Warms the worker up before first use and follows a change of environment.</summary>
     public async Task<bool> PrepareAsync(string root, IProgress<string> progress, CancellationToken cancellationToken)
     {
         await _gate.WaitAsync(cancellationToken);

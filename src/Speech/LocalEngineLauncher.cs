@@ -11,8 +11,8 @@ internal sealed record LocalEngine(
     Func<ProcessStartInfo?> CreateStartInfo);
 
 /// <summary>
-/// アプリの設定値「http://127.0.0.1:&lt;port&gt;」と、<see cref="EngineLocations"/> に置いた実行体の対応を管理する。
-/// ポートが一致するときだけ自分の管理対象とみなす（ユーザーが別のポートで起動したエンジンには手を出さない）。
+/// Pairs the endpoint "http://127.0.0.1:&lt;port&gt;" with the executables in <see cref="EngineLocations"/>.
+/// Only a matching port is managed; an engine the user runs on another port is left alone.
 /// </summary>
 internal sealed class LocalEngineLauncher : IDisposable
 {
@@ -24,7 +24,7 @@ internal sealed class LocalEngineLauncher : IDisposable
         ["coeiroink"] = new(
             "COEIROINK", "http://127.0.0.1:50032", "/v1/speakers",
             () => Executable(EngineLocations.CoeiroinkExe)),
-        // 導入済みの本体が server_fastapi.py を持つ場合だけ、その起動を引き受ける。
+        // The start is taken on only when the installed engine has server_fastapi.py.
         ["stylebert"] = new(
             "Style-Bert-VITS2", "http://127.0.0.1:5000", "/models/info",
             () =>
@@ -41,7 +41,7 @@ internal sealed class LocalEngineLauncher : IDisposable
             }),
     };
 
-    /// <summary>起動に時間がかかるエンジンがあるため、ここでは猶予を長めに取る。</summary>
+    /// <summary>Some engines take long to start, so the allowance is generous.</summary>
     public static readonly TimeSpan StartTimeout = TimeSpan.FromMinutes(3);
 
     private readonly HttpClient _probe = new() { Timeout = TimeSpan.FromSeconds(2) };
@@ -74,8 +74,8 @@ internal sealed class LocalEngineLauncher : IDisposable
     }
 
     /// <summary>
-    /// 応答が返ってくるまで待つ。同じ製品の起動はひとつにまとめる。
-    /// 利用者が保存の取り消しを押しても起動は止めない（次の保存に備える）。
+    /// Waits until the engine answers. Starts of the same engine are merged into one.
+    /// Cancelling a save does not stop the start, which stays ready for the next save.
     /// </summary>
     public Task<bool> EnsureRunningAsync(string provider, string endpoint, IProgress<string>? progress, CancellationToken cancellationToken)
     {
@@ -95,7 +95,7 @@ internal sealed class LocalEngineLauncher : IDisposable
     private async Task<bool> StartAsync(string provider, LocalEngine engine, IProgress<string>? progress)
     {
         // An engine that already answers is never added to _started, so Dispose leaves it running.
-        if (await IsRespondingAsync(engine, CancellationToken.None)) return true; // 利用者が自分で起動している
+        if (await IsRespondingAsync(engine, CancellationToken.None)) return true; // Started by the user
         var start = engine.CreateStartInfo();
         // A false result is not kept, so a later call tries again.
         if (start is null) return false;
@@ -126,8 +126,8 @@ internal sealed class LocalEngineLauncher : IDisposable
         _disposed = true;
         Process[] started;
         lock (_started) started = _started.ToArray();
-        // アプリと一緒に落とす。
-        // 利用者が自分で起動していたエンジンには触れない。
+        // Engines this app started end with it.
+        // Engines the user started are not touched.
         foreach (var process in started)
         {
             try { if (!process.HasExited) process.Kill(entireProcessTree: true); }
