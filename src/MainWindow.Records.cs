@@ -13,7 +13,7 @@ namespace TelephonyVoiceStudio;
 
 public partial class MainWindow
 {
-    private sealed partial record OutputAudioProfile(
+    private sealed record OutputAudioProfile(
         string Value,
         string Label,
         string Description,
